@@ -5,6 +5,9 @@ using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Bonecraft.BonecraftMod), "Bonecraft", "1.0.0", "Bonecraft")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Bonecraft;
 
 /// <summary>

@@ -156,9 +156,9 @@ internal sealed class Carver
             if (!cut.Surface) continue;
             foreach (var tri in cut.Copy.Original)
             {
-                var tb = new Geo.Box(Vector3.Min(tri.a, Vector3.Min(tri.b, tri.c)),
-                                     Vector3.Max(tri.a, Vector3.Max(tri.b, tri.c)));
-                if (tb.Overlaps(region)) field.Add(tri.a, tri.b, tri.c);
+                var tb = new Geo.Box(Vector3.Min(tri.A, Vector3.Min(tri.B, tri.C)),
+                                     Vector3.Max(tri.A, Vector3.Max(tri.B, tri.C)));
+                if (tb.Overlaps(region)) field.Add(tri.A, tri.B, tri.C);
             }
         }
         return field;

@@ -9,6 +9,7 @@ using Bonecraft.Geo;
 using Collider = UnityEngine.Collider;
 using GameObject = UnityEngine.GameObject;
 using Physics = UnityEngine.Physics;
+using Quaternion = UnityEngine.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 
 namespace Bonecraft;

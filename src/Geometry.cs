@@ -13,8 +13,8 @@ namespace Bonecraft;
 
 internal static class U
 {
-    public static Vector3 N3(UnityEngine.Vector3 v) => new(v.x, v.y, v.z);
-    public static UnityEngine.Vector3 V3(Vector3 v) => new() { x = v.X, y = v.Y, z = v.Z };
+    public static Vector3 N3(this UnityEngine.Vector3 v) => new(v.x, v.y, v.z);
+    public static UnityEngine.Vector3 V3(this Vector3 v) => new() { x = v.X, y = v.Y, z = v.Z };
     public static UnityEngine.Vector2 V2(Vector2 v) => new() { x = v.X, y = v.Y };
     public static UnityEngine.Vector4 V4(Vector4 v) => new() { x = v.X, y = v.Y, z = v.Z, w = v.W };
     public static Color Col(Vector4 v) => new() { r = v.X, g = v.Y, b = v.Z, a = v.W };
@@ -24,12 +24,12 @@ internal static class U
     /// transpose, and Vector3.Transform then gives the same result as Unity's matrix times a column
     /// vector.
     /// </summary>
-    public static Matrix4x4 M(UnityEngine.Matrix4x4 m) => new(m.m00, m.m10, m.m20, m.m30, m.m01, m.m11, m.m21, m.m31, m.m02, m.m12, m.m22, m.m32, m.m03, m.m13, m.m23, m.m33);
+    public static Matrix4x4 M(this UnityEngine.Matrix4x4 m) => new(m.m00, m.m10, m.m20, m.m30, m.m01, m.m11, m.m21, m.m31, m.m02, m.m12, m.m22, m.m32, m.m03, m.m13, m.m23, m.m33);
 
-    public static Vector3 Point(in Matrix4x4 m, Vector3 p) => Vector3.Transform(p, m);
+    public static Vector3 Point(this in Matrix4x4 m, Vector3 p) => Vector3.Transform(p, m);
     public static Vector3 Dir(in Matrix4x4 m, Vector3 d) => Vector3.TransformNormal(d, m);
 
-    public static Geo.Box Box(Bounds b)
+    public static Geo.Box Box(this Bounds b)
     {
         var c = N3(b.m_Center);
         var e = N3(b.m_Extents);
@@ -56,7 +56,7 @@ internal sealed class Walls
     private const float Thickness = 0.3f;
 
     /// <summary>The six face directions, in face order (opposite faces pair up).</summary>
-    public static readonly (int, int, int)[] Dirs = {(1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1)};
+    public static readonly (int X, int Y, int Z)[] Dirs = {(1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1)};
     public static readonly string[] Names = {"+x", "-x", "+y", "-y", "+z", "-z"};
     internal static readonly bool[] FlipU = {true, false, true, false, false, true};
 

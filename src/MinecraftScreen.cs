@@ -8,7 +8,14 @@ namespace Bonecraft;
 /// named shared-memory mapping.</summary>
 internal sealed class MinecraftScreen : IDisposable
 {
+    // The mapping, little-endian: the magic at 0; at PublishCount a long that grows by one with each
+    // frame published; at NewestSlot the int index of the slot that frame is in. Slot i is described
+    // at SlotDesc + i * SlotDescBytes: width (int) at 0, height (int) at 4, and at 8 the offset (long)
+    // of its pixels from the start of the mapping: width * height RGBA bytes, bottom row first, as an
+    // OpenGL read of Minecraft's screen gives them.
     private const int Magic = 0x52464342; // "BCFR"
+    private const int PublishCount = 8;
+    private const int NewestSlot = 16;
     private const int SlotDesc = 256;
     private const int SlotDescBytes = 64;
 
@@ -81,6 +88,37 @@ internal sealed class MinecraftScreen : IDisposable
         quad.transform.position = head.position + fwd * BonecraftMod.Settings.ScreenDistance.Value;
         quad.transform.rotation = Quaternion.LookRotation(fwd, Vector3.up);
         Resize();
+    }
+
+    /// <summary>Each late update: follows the head if set to, opens the mapping while it isn't open,
+    /// and shows the newest frame published into it.</summary>
+    public unsafe void Tick()
+    {
+        if (quad == null) return;
+        if (BonecraftMod.Settings.ScreenFollowsHead.Value) PlaceInFrontOfPlayer();
+        if (mem == null && !TryOpen()) return;
+        ReadFrame(mem);
+    }
+
+    /// <summary>Copies the newest frame of a mapping laid out as above into the texture, when it is
+    /// newer than the last one shown.</summary>
+    internal unsafe void ReadFrame(byte* map)
+    {
+        long published = *(long*)(map + PublishCount);
+        if (published == lastPublish) return;
+        byte* slot = map + SlotDesc + *(int*)(map + NewestSlot) * SlotDescBytes;
+        int w = *(int*)slot, h = *(int*)(slot + 4);
+        if (w <= 0 || h <= 0) return;
+        lastPublish = published;
+        if (texture == null || texture.width != w || texture.height != h)
+        {
+            if (texture != null) Object.Destroy(texture);
+            texture = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "Bonecraft Minecraft frame" };
+            SetTexture(texture);
+            Resize();
+        }
+        texture.LoadRawTextureData((IntPtr)(map + *(long*)(slot + 8)), w * h * 4);
+        texture.Apply();
     }
 
     private void Resize()
