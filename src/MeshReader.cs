@@ -187,7 +187,7 @@ internal static class MeshReader
     /// </summary>
     private static int ComponentBytes(VertexAttributeFormat f) => f switch
     {
-        VertexAttributeFormat.UInt32 or VertexAttributeFormat.SInt32 or VertexAttributeFormat.Float => 4,
+        VertexAttributeFormat.UInt32 or VertexAttributeFormat.SInt32 or VertexAttributeFormat.Float32 => 4,
         VertexAttributeFormat.Float16 or VertexAttributeFormat.UNorm16 or VertexAttributeFormat.SNorm16
             or VertexAttributeFormat.UInt16 or VertexAttributeFormat.SInt16 => 2,
         _ => 1,
@@ -243,7 +243,7 @@ internal static class MeshReader
             var o = at + i * ComponentBytes(f);
             x[i] = f switch
             {
-                VertexAttributeFormat.Float => BitConverter.ToSingle(d, o),
+                VertexAttributeFormat.Float32 => BitConverter.ToSingle(d, o),
                 VertexAttributeFormat.Float16 => (float)BitConverter.Int16BitsToHalf(BitConverter.ToInt16(d, o)),
                 VertexAttributeFormat.UNorm8 => d[o] / 255f,
                 VertexAttributeFormat.SNorm8 => Math.Max(-1f, (sbyte)d[o] / 127f),

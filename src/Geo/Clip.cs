@@ -7,6 +7,8 @@ internal static class Clip
 {
     // Triangles and polygons with less area than this (m²) count as slivers.
     private const float Sliver = 1e-10f;
+    // How near a plane a point counts as lying on it.
+    private const float OnPlane = 1e-4f;
 
     private static float Get(N v, int axis) => axis == 0 ? v.X : axis == 1 ? v.Y : v.Z;
 
@@ -91,13 +93,15 @@ internal static class Clip
 
     /// <summary>
     /// One triangle with the hole cut out. False when the triangle does not reach into the hole (touching
-    /// its surface does not count). Else true, with the rest appended to scratch as triangles of the same
+    /// its surface does not count, but a face lying on one of its sides and facing out of it, whose solid
+    /// side is the hole, does). Else true, with the rest appended to scratch as triangles of the same
     /// winding (nothing if the hole swallows it), and the cut-away part added to removed.
     /// </summary>
     public static bool Subtract(in Vtx a, in Vtx b, in Vtx c, in Box hole, List<Vtx> scratch, Surfaces removed)
     {
         var bounds = new Box(N.Min(a.W, N.Min(b.W, c.W)), N.Max(a.W, N.Max(b.W, c.W)));
-        if (!bounds.Overlaps(in hole)) return false;
+        if (!bounds.Overlaps(in hole, OnPlane)) return false;
+        var normal = N.Cross(b.W - a.W, c.W - a.W);
 
         // The outside of the box is six half-spaces: each plane peels off the part beyond it, and the
         // part within goes on to the next plane. What survives all six is the triangle clipped to the box.
@@ -107,7 +111,7 @@ internal static class Clip
         var outer = new List<Vtx>(9);
         for (int p = 0; p < 6 && poly.Count >= 3; p++)
         {
-            Split(poly, in hole, p, inner, outer);
+            Split(poly, in hole, p, normal, inner, outer);
             Fan(outer, scratch);
             (poly, inner) = (inner, poly);
         }
@@ -119,18 +123,26 @@ internal static class Clip
             scratch.RemoveRange(start, scratch.Count - start);
             return false;
         }
-        removed?.Add(N.Cross(b.W - a.W, c.W - a.W), centroid, area);
+        removed?.Add(normal, centroid, area);
         return true;
     }
 
     // Splits a convex polygon by plane p into the part on the box's side and the part beyond. Vertices on
-    // the plane go to both, and an edge that crosses it gets a new vertex, set exactly on the plane.
-    private static void Split(List<Vtx> poly, in Box box, int p, List<Vtx> inner, List<Vtx> outer)
+    // the plane go to both, and an edge that crosses it gets a new vertex, set exactly on the plane. A
+    // polygon lying on the plane is within when its face looks out of the box, else beyond.
+    private static void Split(List<Vtx> poly, in Box box, int p, N normal, List<Vtx> inner, List<Vtx> outer)
     {
         inner.Clear();
         outer.Clear();
         int axis = p / 2;
         float plane = Plane(in box, p);
+        var on = true;
+        foreach (var v in poly) on &= MathF.Abs(Inside(v.W, in box, p)) <= OnPlane;
+        if (on)
+        {
+            (Get(normal, axis) * (p % 2 == 0 ? -1f : 1f) > 0f ? inner : outer).AddRange(poly);
+            return;
+        }
         for (int k = 0; k < poly.Count; k++)
         {
             var cur = poly[k];
