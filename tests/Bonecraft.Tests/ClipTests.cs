@@ -67,7 +67,10 @@ public class ClipTests
 
         scratch.Clear();
         Assert.False(Clip.Subtract(V(0, 3.2f, .5f), V(3.2f, 0, .5f), V(3.2f, 3.2f, .5f), hole, scratch, null)); // bounds overlap, misses
-        Assert.False(Clip.Subtract(V(0, 0, 1), V(4, 0, 1), V(0, 4, 1), hole, scratch, null)); // on its top face
+        Assert.False(Clip.Subtract(V(0, 0, 1), V(0, 4, 1), V(4, 0, 1), hole, scratch, null)); // on its top face, facing in
+        Assert.True(Clip.Subtract(V(0, 0, 1), V(4, 0, 1), V(0, 4, 1), hole, scratch, removed)); // facing out: solid within
+        Assert.Equal(2f, removed.Area[4], 4);
+        scratch.Clear();
         Assert.True(Clip.Subtract(V(.6f, .6f, .5f), V(1, .6f, .5f), V(.6f, 1, .5f), hole, scratch, null)); // swallowed
         Assert.Empty(scratch);
     }
