@@ -29,9 +29,16 @@ public sealed class Game
     private Gun gun;
     private GameObject screen;
 
-    /// <summary>The loader's part: the mod found by its MelonInfo, made, given its logger, initialised.</summary>
+    /// <summary>The game starts (nothing of an earlier start stays: the tests start several in one process), then
+    /// the loader's part: the mod found by its MelonInfo, made, given its logger, initialised.</summary>
     public Game()
     {
+        Object.UnloadScene(all: true);
+        Hooking.Clear();
+        Page.Root = new Page("Root", Color.white);
+        Player.Head = null;
+        Player.LeftHand = Player.RightHand = null;
+        Player.RigManager = null;
         // The link says once whether it reached Minecraft; a level takes about that long to load.
         MelonLogger.Logged += (_, text) => { if (text.Contains("Minecraft at")) linked.Set(); };
         Time.fixedDeltaTime = Fixed;
@@ -43,6 +50,7 @@ public sealed class Game
     {
         var info = new LevelInfo { title = levelTitle };
         Hooking.RaiseLevelLoading(info);
+        Object.UnloadScene();
         BuildLevel();
         BuildPlayer();
         BuildProps();

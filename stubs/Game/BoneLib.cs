@@ -35,6 +35,9 @@ namespace BoneLib
         public static void RaiseLevelLoaded(LevelInfo info) => OnLevelLoaded?.Invoke(info);
         public static void RaiseLevelUnloaded() => OnLevelUnloaded?.Invoke();
         public static void RaisePostFireGun(Gun gun) => OnPostFireGun?.Invoke(gun);
+
+        /// <summary>Stand-in only: a new start of the game, with no mod hooked in yet.</summary>
+        public static void Clear() => (OnLevelLoading, OnLevelLoaded, OnLevelUnloaded, OnPostFireGun) = (null, null, null, null);
     }
 }
 

@@ -280,6 +280,14 @@ public class Object : Il2CppObjectBase
         obj.Destroyed = true;
     }
 
+    /// <summary>Stand-in only: what a level change does to the scene: every object goes but those kept by
+    /// DontDestroyOnLoad (and those too when the whole game starts anew).</summary>
+    public static void UnloadScene(bool all = false)
+    {
+        foreach (var go in GameObject.Live.ToList())
+            if (go.transform.parent is null && (all || !go.KeepOnLoad)) Destroy(go);
+    }
+
     public static void DontDestroyOnLoad(Object target)
     {
         var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -287,12 +295,12 @@ public class Object : Il2CppObjectBase
     }
 
     /// <summary>The live GameObjects, or components, of the type on active objects.</summary>
-    public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object
+    public static Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive = false) where T : Object
     {
         var found = new List<T>();
         foreach (var go in GameObject.Live)
         {
-            if (!go.activeInHierarchy) continue;
+            if (!go.activeInHierarchy && !includeInactive) continue;
             if (go is T g) found.Add(g);
             foreach (var c in go.Components) if (c is T t) found.Add(t);
         }
