@@ -15,7 +15,6 @@ public sealed class AudioClip : Object
     public int samples { get; private set; }
     public int channels { get; private set; }
     public int frequency { get; private set; }
-    public float length => samples / (float)frequency;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
         new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
@@ -39,7 +38,6 @@ public sealed class AudioClip : Object
 
 public sealed class AudioSource : Behaviour
 {
-    private float playedAt;
 
     public AudioClip clip { get; set; }
     public float volume { get; set; } = 1;
@@ -54,12 +52,8 @@ public sealed class AudioSource : Behaviour
     /// <summary>Stand-in only: how many times Play was called.</summary>
     public int Plays { get; private set; }
 
-    /// <summary>From Play until the clip has run out, at this pitch.</summary>
-    public bool isPlaying => Plays > 0 && clip != null && Time.unscaledTime - playedAt < clip.length / Math.Abs(pitch);
-
     public void Play()
     {
         Plays++;
-        playedAt = Time.unscaledTime;
     }
 }

@@ -95,10 +95,6 @@ public struct Quaternion
         return new(a.x, a.y, a.z, MathF.Cos(h));
     }
 
-    /// <summary>Unity's order: about z, then x, then y.</summary>
-    public static Quaternion Euler(float x, float y, float z) =>
-        AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
     /// <summary>The rotation whose forward is <paramref name="forward"/> and whose up leans toward <paramref name="up"/>.</summary>
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)
     {
