@@ -78,16 +78,7 @@ public class BoxCollider : Collider
         return Physics.Corners(c, ax, h);
     }
 
-    public override Bounds bounds
-    {
-        get
-        {
-            var corners = Corners();
-            var b = new Bounds(corners[0], Vector3.zero);
-            foreach (var p in corners) b.Encapsulate(p);
-            return b;
-        }
-    }
+    public override Bounds bounds => Renderer.World(new Bounds(center, size), transform.localToWorldMatrix);
 
     internal override bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
     {
