@@ -203,6 +203,9 @@ internal static class Clip
                 var cur = poly[k];
                 var to = poly[(k + 1) % poly.Count];
                 float dc = Inside(cur, in box, p), dn = Inside(to, in box, p);
+                // Within OnPlane counts as on the plane, so a polygon lying on a face of the box stays whole.
+                if (MathF.Abs(dc) <= OnPlane) dc = 0f;
+                if (MathF.Abs(dn) <= OnPlane) dn = 0f;
                 if (dc >= 0f) next.Add(cur);
                 if ((dc < 0f && dn > 0f) || (dc > 0f && dn < 0f))
                     next.Add(Set(N.Lerp(cur, to, dc / (dc - dn)), axis, plane));

@@ -86,5 +86,18 @@ public class ClipTests
         for (int k = 1; k + 1 < poly.Count; k++) area += Area(poly[0], poly[k], poly[k + 1]);
         Assert.Equal(1f, area, 4);
         foreach (var p in poly) Assert.Equal(p, Vector3.Clamp(p, box.Min, box.Max));
+
+        // A square lying on a face of the box, tilted by float noise either way, keeps the whole face.
+        var cell = B(0, 1, 3, 1, 2, 4);
+        var hit = new Vector3(.48f, 1.57f, 3);
+        foreach (var tilt in new[] { 1e-6f, -1e-6f })
+        {
+            var n = Vector3.Normalize(new(tilt, 0, -1));
+            var u = Vector3.Normalize(Vector3.Cross(n, Vector3.UnitY)) * 4;
+            var v = Vector3.Cross(n, u);
+            var face = Clip.ClipToBox(new List<Vector3> { hit + u + v, hit + u - v, hit - u - v, hit - u + v }, cell);
+            Assert.Equal(0f, face.Min(p => p.X), 4);
+            Assert.Equal(1f, face.Max(p => p.X), 4);
+        }
     }
 }
