@@ -600,6 +600,8 @@ internal sealed class Carver
             // A cut mesh is generally concave; the collider must treat it as a triangle mesh.
             mc.convex = false;    // a cut mesh is no longer convex
             mc.sharedMesh = built;
+            // The mesh of an earlier cut is freed; the level's own mesh never is.
+            if (mesh.name.StartsWith("Bonecraft cut collider ")) UnityEngine.Object.Destroy(mesh);
             return true;
         }
 

@@ -69,6 +69,8 @@ internal sealed class Cracks
     public void Hide(Cell cell)
     {
         if (active.Remove(cell, out var a) && a.Go != null) {
+            // The overlay's mesh was made here, so destroying the object alone would leave it.
+            UnityEngine.Object.Destroy(a.Go.GetComponent<MeshFilter>().sharedMesh);
             UnityEngine.Object.Destroy(a.Go);
         }
     }

@@ -229,7 +229,9 @@ internal sealed class Walls
             for (var k = 0; k < obj.transform.childCount; k++)
                 owners.Remove(obj.transform.GetChild(k).gameObject.Pointer);
             // Destroy takes effect at the end of the frame, while the face is forgotten here at
-            // once.
+            // once. The picture's mesh was made here and goes with it.
+            var filter = obj.GetComponent<MeshFilter>();
+            if (filter != null) Object.Destroy(filter.sharedMesh);
             Object.Destroy(obj);
         }
     }

@@ -57,8 +57,10 @@ public class DiggerTests
     {
         using var g = new InGame();
         g.Dig(g.Shot());
+        var top = InGame.Named("Bonecraft wall (0, 1, 3) +y").Single().GetComponent<MeshFilter>().sharedMesh;
         g.Game.Turn(0, 17);
         g.Dig(g.Shot());
+        Assert.True(top == null);
         Assert.Equal(["(0, 1, 3) +x", "(0, 1, 3) -x", "(0, 1, 3) -y", "(0, 2, 3) +x", "(0, 2, 3) +y", "(0, 2, 3) -x"],
             InGame.Named("Bonecraft wall (").Select(w => w.name[15..]).Order(StringComparer.Ordinal));
         Assert.False(InGame.Named("Sandstone Wall").Single().GetComponent<BoxCollider>().enabled);
@@ -98,14 +100,20 @@ public class DiggerTests
     [Fact]
     public void AReadableMeshColliderIsRebuiltConcave()
     {
-        var c = Solid("Beam", Box(2), readable: true);
+        var level = Box(2);
+        var c = Solid("Beam", level, readable: true);
         c.convex = true;
         Assert.True(Physics.Raycast(new Vector3(50.5f, 0.5f, -1), Vector3.forward, out _, 3));
-        new Carver(LinkTests.Log).Carve(Cell);
+        var carver = new Carver(LinkTests.Log);
+        carver.Carve(Cell);
         Assert.False(c.convex);
         Assert.Equal("Bonecraft cut collider Beam", c.sharedMesh.name);
         Assert.False(Physics.Raycast(new Vector3(50.5f, 0.5f, -1), Vector3.forward, out _, 3));
         Assert.True(Physics.Raycast(new Vector3(51.5f, 0.5f, -1), Vector3.forward, out _, 3));
+        // Cut again: the mesh of the cut before is freed, the level's own is not.
+        var first = c.sharedMesh;
+        carver.Carve(new(new(51, 0, 0), new(52, 1, 1)));
+        Assert.True(first == null && level != null && c.sharedMesh != null);
     }
 
     [Fact]

@@ -21,8 +21,10 @@ public class JobTests2 : InGame
         Until(() => Named("Bonecraft crack").Any());
         Assert.Equal("Bonecraft crack 3", Look("Bonecraft crack").name);
         Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.Plays > 0 && s.clip.name == "s.hit");
+        var overlay = Named("Bonecraft crack").Single().GetComponent<MeshFilter>().sharedMesh;
         Game.Frame(6);
         Assert.Empty(Named("Bonecraft crack"));
+        Assert.True(overlay == null);
     }
 
     [Fact]
