@@ -92,7 +92,8 @@ internal static class MeshReader
                     // BaseVertex of 1000 names vertex 1007.
                     var v = (int)(Wide ? BitConverter.ToUInt32(indices, p) : BitConverter.ToUInt16(indices, p)) +
                             sub.BaseVertex;
-                    if (v < 0 || v >= VertexCount) continue;
+                    // A stray index drops its whole triangle, so the triangles after it keep their corners.
+                    if (v < 0 || v >= VertexCount) { dest.RemoveRange(dest.Count - i % 3, i % 3); i += 2 - i % 3; continue; }
                     if (!map.TryGetValue(v, out var dst))
                     {
                         dst = m.V.Count;
