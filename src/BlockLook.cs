@@ -70,6 +70,9 @@ internal sealed partial class BlockLook
     /// </summary>
     public void Reset()
     {
+        // Kept materials are never unloaded, so they are destroyed here.
+        foreach (var m in materials.Values)
+            if (m != null) UnityEngine.Object.Destroy(m);
         materials.Clear();
         waiting.Clear();
         template = null;

@@ -56,7 +56,10 @@ internal sealed class Particles
     public void Reset()
     {
         foreach (var g in groups.Values)
+        {
             if (g.Go != null) UnityEngine.Object.Destroy(g.Go);
+            if (g.Mesh != null) UnityEngine.Object.Destroy(g.Mesh);
+        }
         groups.Clear();
     }
 
@@ -138,6 +141,7 @@ internal sealed class Particles
         // A destroyed GameObject compares equal to null, so the group is rebuilt.
         if (!groups.TryGetValue(key, out var g) || g.Go == null)
         {
+            if (g != null && g.Mesh != null) UnityEngine.Object.Destroy(g.Mesh);
             g = new Group { Go = new GameObject("Bonecraft particles " + key) };
             g.Mesh = new Mesh { name = "Bonecraft particles" };
             g.Mesh.MarkDynamic();
@@ -186,9 +190,16 @@ internal sealed class Particles
         var dir = d / step;
         // The ray reaches 0.01 m past the step so a surface right at the end is still hit.
         // Triggers and colliders on rigidbodies do not stop particles.
-        if (Physics.Raycast(U.V3(p.Pos), U.V3(dir), out var hit, step + 0.01f,
-                            ~0, QueryTriggerInteraction.Ignore)
-            && hit.collider.attachedRigidbody == null)
+        bool struck = Physics.Raycast(U.V3(p.Pos), U.V3(dir), out var hit, step + 0.01f,
+                            ~0, QueryTriggerInteraction.Ignore);
+        // A body nearest (a hand, a prop) is looked past, to the nearest static surface behind it.
+        if (struck && hit.collider.attachedRigidbody != null)
+        {
+            struck = false;
+            foreach (var h in Physics.RaycastAll(U.V3(p.Pos), U.V3(dir), step + 0.01f, ~0, QueryTriggerInteraction.Ignore))
+                if (h.collider.attachedRigidbody == null && (!struck || h.distance < hit.distance)) { hit = h; struck = true; }
+        }
+        if (struck)
         {
             var n = U.N3(hit.normal);
             // Moves the particle 0.01 m off the surface so the next ray does not start inside it.
