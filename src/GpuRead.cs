@@ -70,6 +70,9 @@ internal static partial class GpuRead
         if (recent.TryGetValue(d3dBuffer, out var prior) && Time.unscaledTime - prior.t < 5f
             && prior.job.Error == null)
             return prior.job;
+        // Entries past their five seconds answer no request, so they go with their bytes.
+        foreach (var (b, r) in recent)
+            if (Time.unscaledTime - r.t >= 5f) recent.Remove(b);
         recent[d3dBuffer] = (job, Time.unscaledTime);
         queue.Enqueue(job);
         // Clearing issued lets the next Pump issue an event for this job.

@@ -152,13 +152,13 @@ internal sealed class MinecraftScreen : IDisposable
             // PointerOffset moves the pointer to the start of the view. The acquired pointer is
             // released in Close.
             b += view.PointerOffset;
+            mem = b;
             if (*(int*)b != Magic)
             {
                 log.Warning(name + " isn't a Bonecraft frame mapping");
                 Close();
                 return false;
             }
-            mem = b;
             // Resets the last-published marker, so the first frame from a newly opened mapping
             // counts as new.
             lastPublish = 0;
