@@ -114,7 +114,7 @@ internal sealed class Carver
         {
             // Anything with a Rigidbody is left alone, matching Index's rule for renderers.
             if (col == null || col.attachedRigidbody != null) continue;   // a prop that can be moved
-            if (col.gameObject.name.StartsWith("Bonecraft wall")) continue;
+            if (col.gameObject.name.StartsWith(Walls.WallPrefix)) continue;
             // Recorded before cutting, so a collider counts as reached even when its cut fails or
             // removes nothing.
             known.Add(col.Pointer);

@@ -150,7 +150,7 @@ internal sealed class Digger
             // is not counted.
             var size = b.Size * 0.5f - new Vector3(0.05f);
             foreach (var hit in Physics.OverlapBox(U.V3(b.Center), U.V3(size), Quaternion.identity, -1, QueryTriggerInteraction.Ignore)) {
-                if (!Walls.Level(hit) || hit.gameObject.name == "Bonecraft carve" || carver.Known(hit)) {
+                if (!Walls.Level(hit) || hit.gameObject.name == Carver.CarvePrefix || carver.Known(hit)) {
                     continue;
                 }
                 // Every find is counted, including those past the third. The break below means a
@@ -170,10 +170,10 @@ internal sealed class Digger
     {
         // Stepping back 2% of a block along the normal puts a point lying exactly on a cell
         // boundary into the block that was hit.
-        Cell cell = new Cell(CellOf(p - n * (BonecraftMod.Settings.BlockSize.Value * 0.02f)));
+        Cell cell = new Cell(CellOf(p - n * (Size * 0.02f)));
         if (dug.Contains(cell)) {
             // The point lies in a dug cell: look further in, at the cell behind it.
-            cell = new Cell(CellOf(p - n * (BonecraftMod.Settings.BlockSize.Value * 0.6f)));
+            cell = new Cell(CellOf(p - n * (Size * 0.6f)));
         }
         // A wall built in front of a dug cell shows the block recorded for the cell behind it.
         if (walls.OwnerOf(c, out var owner) && revealed.TryGetValue(cell, out var block)) {
@@ -349,8 +349,8 @@ internal sealed class Digger
                 noLevel.Add(Walls.Names[f]);
                 continue;
             }
-            // 256 is the full 16 by 16 grid, so anything less is a partial side.
-            if (inside < 256) {
+            // Anything less than the full grid is a partial side.
+            if (inside < Walls.Res * Walls.Res) {
                 whatItIs.Add(Walls.Names[f]);
             }
             var keep = Uncovered(field, box, f, mask, out int covered);
@@ -386,7 +386,7 @@ internal sealed class Digger
         // Only X is read, since BoxOf always makes cubes.
         float size = box.Size.X;
         float inside = 0.005f;
-        const int res = 16;
+        const int res = Walls.Res;
         var keep = new bool[res, res];
         covered = 0;
         for (int i = 0; i < res; i++) {
@@ -445,8 +445,8 @@ internal sealed class Digger
             // This probes 5% of a block below the bottom side. The mask is changed in place, and
             // only newly set samples are counted.
             if (BelowLevel(box.Center - Vector3.UnitY * (0.55f * size))) {
-                for (int i = 0; i < 16; i++) {
-                    for (int j = 0; j < 16; j++) {
+                for (int i = 0; i < Walls.Res; i++) {
+                    for (int j = 0; j < Walls.Res; j++) {
                         solid += mask[i, j] ? 0 : 1;
                         mask[i, j] = true;
                     }
@@ -456,13 +456,13 @@ internal sealed class Digger
         }
         var (n, u, v) = Walls.Axes(face);
         var origin = Walls.Origin(box, face);
-        for (int s = 0; s < 16; s++) {
+        for (int s = 0; s < Walls.Res; s++) {
             // Each row is probed at its middle, 5% of a block outside the side.
-            var p = origin + u * (0.5f * size) + v * ((s + 0.5f) / 16f * size) + n * (0.05f * size);
+            var p = origin + u * (0.5f * size) + v * ((s + 0.5f) / Walls.Res * size) + n * (0.05f * size);
             if (!BelowLevel(p)) {
                 break;
             }
-            for (int i = 0; i < 16; i++) {
+            for (int i = 0; i < Walls.Res; i++) {
                 solid += mask[i, s] ? 0 : 1;
                 mask[i, s] = true;
             }
