@@ -245,11 +245,11 @@ internal sealed class Carver
         var near = new Geo.Box(p - new Vector3(0.05f), p + new Vector3(0.05f));
         MeshRenderer? best = null;
         // The smallest bounds volume wins.
-        float cand = float.MaxValue;   // the smallest surface that reaches it: a pillar
+        float smallest = float.MaxValue;   // the smallest surface that reaches it: a pillar
         foreach (var (r, box) in Candidates(near))   // standing on a plain floor wins
         {
             var v = box.Volume;
-            if (v < cand && IsSurface(r)) { best = r; cand = v; }
+            if (v < smallest && IsSurface(r)) { best = r; smallest = v; }
         }
         return best;
     }
@@ -351,11 +351,10 @@ internal sealed class Carver
         {
             // No batch in the way, so no need to find the renderer's submeshes in
             // the mesh's - they're all of it.
-            var wtr = r.localToWorldMatrix.M();
-            var whole = new CutRenderer { Source = r, Target = filter!,
-                                          Surface = IsSurface(r),
-                                          Pending = MeshReader.BeginGpu(mesh, wtr, 0, mesh.subMeshCount) };
-            return whole;
+            var localToWorld = r.localToWorldMatrix.M();
+            return new CutRenderer { Source = r, Target = filter!,
+                                     Surface = IsSurface(r),
+                                     Pending = MeshReader.BeginGpu(mesh, localToWorld, 0, mesh.subMeshCount) };
         }
 
         // Static batching stores every renderer of a chunk in ONE mesh, and the
@@ -371,9 +370,8 @@ internal sealed class Carver
             Warn(r.Pointer, $"couldn't find {r.gameObject.name} in its static batch");
             return null;
         }
-        var batched = new CutRenderer { Source = r, Batched = true, Surface = IsSurface(r),
-                                        Pending = MeshReader.BeginGpu(mesh, rootToWorld, first, count) };
-        return batched;
+        return new CutRenderer { Source = r, Batched = true, Surface = IsSurface(r),
+                                 Pending = MeshReader.BeginGpu(mesh, rootToWorld, first, count) };
     }
 
     /// <summary>The first time a renderer is cut: its triangles move to a mesh of its own
@@ -704,8 +702,7 @@ internal sealed class Carver
             mc.enabled = false;
         }
 
-        var key = mc.Pointer;
-        Warn(key, $"collision of {mc.gameObject.name} can't be cut ({why}); " +
+        Warn(mc.Pointer, $"collision of {mc.gameObject.name} can't be cut ({why}); " +
             (small ? "small: switched off" : "it stays solid"));
     }
 

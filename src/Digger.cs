@@ -182,7 +182,7 @@ internal sealed class Digger
         // The materials of the surface that was hit are registered, and name the block.
         var surface = carver.SurfaceAt(p);
         if (surface != null) {
-            foreach (var material in surface!.sharedMaterials) {
+            foreach (var material in surface.sharedMaterials) {
                 look.SetTemplate(material);
             }
         }
@@ -310,13 +310,12 @@ internal sealed class Digger
         // sides.
         carver.Prefetch(region);
         var cut = carver.Carve(box);
-        var unfinished = new Unfinished { Cell = cell, Layer = layer, Block = block, Cut = cut, Region = region };
+        var u = new Unfinished { Cell = cell, Layer = layer, Block = block, Cut = cut, Region = region };
         // The sides are built at once if the carver is already done, otherwise in Update.
-        bool completeAtCarve = cut.Done;
-        if (completeAtCarve && carver.Ready(region)) {
-            Sides(unfinished);
+        if (cut.Done && carver.Ready(region)) {
+            Sides(u);
         } else {
-            this.unfinished.Add(unfinished);
+            unfinished.Add(u);
         }
     }
 
@@ -329,7 +328,7 @@ internal sealed class Digger
         int bare = 0;
         int partly = 0;
         var noLevel = new List<string>();
-        var whatItIs = new List<string>();
+        var partial = new List<string>();
         for (int f = 0; f < 6; f++) {
             // Sides toward dug cells stay open.
             if (dug.Contains(cell.Step(f))) {
@@ -351,7 +350,7 @@ internal sealed class Digger
             }
             // Anything less than the full grid is a partial side.
             if (inside < Walls.Res * Walls.Res) {
-                whatItIs.Add(Walls.Names[f]);
+                partial.Add(Walls.Names[f]);
             }
             var keep = Uncovered(field, box, f, mask, out int covered);
             bare += covered;
@@ -370,7 +369,7 @@ internal sealed class Digger
                 log.Error($"side {Walls.Names[f]} of {cell}: {e.Message}");
             }
         }
-        log.Msg($"dug {cell} ({u.Block}): {built} block side(s){(whatItIs.Count > 0 ? " (" + string.Join(" ", whatItIs) + " partly)" : "")}, " +
+        log.Msg($"dug {cell} ({u.Block}): {built} block side(s){(partial.Count > 0 ? " (" + string.Join(" ", partial) + " partly)" : "")}, " +
             $"open: {(noLevel.Count > 0 ? string.Join(" ", noLevel) : "none")} " +
             $"({field.Count} level triangles around" +
             (partly > 0 ? $", {partly} sample(s) over the void under the level" : "") +
@@ -417,11 +416,11 @@ internal sealed class Digger
         var at = U.V3(q);
         var down = U.V3(-Vector3.UnitY);
         // A miss within 500 units counts as a void.
-        if (!Physics.Raycast(at, down, out var clean, 500f, -1, QueryTriggerInteraction.Ignore)) {
+        if (!Physics.Raycast(at, down, out var nearest, 500f, -1, QueryTriggerInteraction.Ignore)) {
             return true;
         }
         // If the nearest hit is static, the slower RaycastAll is skipped.
-        if (clean.collider != null && clean.collider.attachedRigidbody == null) {
+        if (nearest.collider != null && nearest.collider.attachedRigidbody == null) {
             return false;
         }
         foreach (var h in Physics.RaycastAll(at, down, 500f, -1, QueryTriggerInteraction.Ignore)) {
