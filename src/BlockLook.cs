@@ -358,12 +358,12 @@ internal sealed partial class BlockLook
         // Lower-cased so the lower-case keys match. A key matches anywhere in the string, not only
         // as a whole word.
         string s = names.ToLowerInvariant();
-        foreach (var (Names, Block) in Guesses)
+        foreach (var (words, block) in Guesses)
         {
-            foreach (string key in Names)
+            foreach (string key in words)
             {
                 if (s.Contains(key))
-                    return Block;
+                    return block;
             }
         }
         return null;

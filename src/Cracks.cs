@@ -45,13 +45,13 @@ internal sealed class Cracks
         if (mat == null) {
             return;
         }
-        if (active.TryGetValue(cell, out var oldA) && oldA.Go != null) {
+        if (active.TryGetValue(cell, out var shown) && shown.Go != null) {
             // An existing overlay keeps the plane of its first hit. Only its material and time
             // change.
-            if (oldA.Stage != stage) {
-                oldA.Renderer.sharedMaterial = mat;
+            if (shown.Stage != stage) {
+                shown.Renderer.sharedMaterial = mat;
             }
-            active[cell] = (oldA.Go, oldA.Renderer, stage, Time.unscaledTime);
+            active[cell] = (shown.Go, shown.Renderer, stage, Time.unscaledTime);
             return;
         }
         var mesh = Overlay(box, point, normal);

@@ -17,7 +17,7 @@ internal sealed class Particles
     /// Pos and Prev are in world metres and Vel in blocks per tick. Prev holds the position before
     /// the last tick so Render can interpolate between the two.
     /// </summary>
-    private struct P
+    private struct Particle
     {
         public Vector3 Pos, Prev, Vel;
         public int Age, Life;
@@ -31,7 +31,7 @@ internal sealed class Particles
     {
         public GameObject Go;
         public Mesh Mesh;
-        public readonly List<P> List = new();
+        public readonly List<Particle> List = new();
     }
 
     /// <summary>
@@ -44,7 +44,7 @@ internal sealed class Particles
     private const int MaxPerGroup = 600;
 
     // block size in world metres
-    private static float S => BonecraftMod.Settings.BlockSize.Value;
+    private static float Size => BonecraftMod.Settings.BlockSize.Value;
 
     private readonly Dictionary<string, Group> groups = new();
     private readonly BlockLook look;
@@ -65,7 +65,7 @@ internal sealed class Particles
 
     private float R() => (float)random.NextDouble();
 
-    private P Make(Vector3 pos, Vector3 dir)
+    private Particle Make(Vector3 pos, Vector3 dir)
     {
         var v = new Vector3(dir.X + (R() * 2 - 1) * 0.4f, dir.Y + (R() * 2 - 1) * 0.4f,
                             dir.Z + (R() * 2 - 1) * 0.4f);
@@ -79,7 +79,7 @@ internal sealed class Particles
         v.Y += 0.1f;
         // Life runs from 4 to 40 ticks (0.2 to 2 s). Half runs from 0.05 to 0.1 blocks. Uv stays
         // below 0.75 so the quarter-size patch stays inside the texture.
-        return new P
+        return new Particle
         {
             Pos = pos,
             Prev = pos,
@@ -120,7 +120,7 @@ internal sealed class Particles
         {
             // Spawns spread over a 0.6-block square on the face and 0.1 block out from it, so they
             // start outside the surface.
-            var pos = point + (u * (R() - 0.5f) + v * (R() - 0.5f)) * 0.6f * S + n * 0.1f * S;
+            var pos = point + (u * (R() - 0.5f) + v * (R() - 0.5f)) * 0.6f * Size + n * 0.1f * Size;
             var p = Make(pos, Vector3.Zero);
             // Make already added 0.1 to Y. That is taken off before the scale to a fifth and put
             // back after, so the upward kick stays 0.1.
@@ -131,7 +131,7 @@ internal sealed class Particles
         }
     }
 
-    private static void Add(Group g, P p)
+    private static void Add(Group g, Particle p)
     {
         if (g.List.Count < MaxPerGroup) g.List.Add(p);
     }
@@ -174,7 +174,7 @@ internal sealed class Particles
                     Move(ref p);
                     p.Vel *= 0.98f;
                     if (p.Ground) { p.Vel.X *= 0.7f; p.Vel.Z *= 0.7f; }
-                    // P is a struct, so changes are lost unless written back.
+                    // Particle is a struct, so changes are lost unless written back.
                     all[i] = p;
                 }
             }
@@ -182,9 +182,9 @@ internal sealed class Particles
     }
 
     /// moves in world metres, because it collides with the world here.
-    private static void Move(ref P p)
+    private static void Move(ref Particle p)
     {
-        var d = p.Vel * S; // this step, in world metres
+        var d = p.Vel * Size; // this step, in world metres
         float step = d.Length();
         if (step < 1e-6f) { return; }
         var dir = d / step;
@@ -244,7 +244,7 @@ internal sealed class Particles
             {
                 var p = g.List[i];
                 var pos = Vector3.Lerp(p.Prev, p.Pos, f);
-                float h = p.Half * S;
+                float h = p.Half * Size;
                 var ru = right * h;
                 var ub = up * h;
                 int v0 = i * 4;
