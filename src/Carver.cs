@@ -19,6 +19,8 @@ internal sealed class Carver
 {
     /// <summary>The name of the objects that hold the pieces of a cut box collider.</summary>
     public const string CarvePrefix = "Bonecraft carve";
+    /// <summary>The name of the meshes a cut mesh collider is given, before the collider's own name.</summary>
+    private const string CutColliderPrefix = "Bonecraft cut collider ";
 
     private readonly MelonLogger.Instance log;
 
@@ -594,12 +596,12 @@ internal sealed class Carver
             // tried again on this collider.
             if (!Holes(mc).Add(cell.Min) || !copy.Subtract(cell, null)) return false;
 
-            var built = copy.Build("Bonecraft cut collider " + mc.gameObject.name);
+            var built = copy.Build(CutColliderPrefix + mc.gameObject.name);
             // A cut mesh is generally concave; the collider must treat it as a triangle mesh.
             mc.convex = false;    // a cut mesh is no longer convex
             mc.sharedMesh = built;
             // The mesh of an earlier cut is freed; the level's own mesh never is.
-            if (mesh.name.StartsWith("Bonecraft cut collider ")) UnityEngine.Object.Destroy(mesh);
+            if (mesh.name.StartsWith(CutColliderPrefix)) UnityEngine.Object.Destroy(mesh);
             return true;
         }
 
@@ -685,7 +687,7 @@ internal sealed class Carver
         if (!any) return;
 
         cut.Target.convex = false;
-        cut.Target.sharedMesh = cut.Copy!.Build("Bonecraft cut collider " + cut.Target.gameObject.name);
+        cut.Target.sharedMesh = cut.Copy!.Build(CutColliderPrefix + cut.Target.gameObject.name);
     }
 
     /// <summary>A collider that can't be cut: a small one is switched off, a larger one
